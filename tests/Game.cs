@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using UnityEngine;
+using WilsonHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WilsonMod.Tests;
+
+/// <summary>The host's start for each test: a fresh world, the sample level, and the plugin loaded
+/// as the example loads it, with its log captured.</summary>
+internal static class Game
+{
+    private static StringWriter _log = new StringWriter();
+
+    public static string Log => _log.ToString();
+    public static string ConfigFile => Path.Combine(Paths.ConfigPath, WilsonPlugin.Guid + ".cfg");
+
+    /// <summary>Settings are "Section.Key = value" lines for the .cfg file; the automatic spawn is
+    /// off unless a setting turns it on. With null there is no .cfg file at all.</summary>
+    public static PlayerAvatar Start(params string[] settings)
+    {
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.Delete(ConfigFile);
+        if (settings != null)
+            File.WriteAllLines(ConfigFile, new[] { "Spawning.GuaranteedSpawnPerLevel = false" }.Concat(settings)
+                .SelectMany(s => new[] { "[" + s.Substring(0, s.IndexOf('.')) + "]", s.Substring(s.IndexOf('.') + 1) }));
+        _log = new StringWriter();
+        Console.SetOut(_log);
+        StandIn.Reset();
+        PlayerAvatar player = SampleLevel.Open();
+        Host.LoadPlugins(Host.PluginPath);
+        return player;
+    }
+
+    /// <summary>Runs frames until the condition holds or the seconds are up; true if it held.</summary>
+    public static bool RunUntil(Func<bool> condition, float seconds)
+    {
+        for (float t = 0f; t < seconds; t += StandIn.FrameTime)
+        {
+            if (condition()) return true;
+            StandIn.Step();
+        }
+        return condition();
+    }
+
+    /// <summary>Spawns a Wilson through the game's enemy spawn, once the template is built.</summary>
+    public static WilsonBrain Spawn(Vector3 position)
+    {
+        Assert.True(RunUntil(() => WilsonEnemy.Clone.Ready, 3f));
+        LevelGenerator.Instance.EnemySpawn(WilsonEnemy.Clone.Setup, position);
+        StandIn.Step();
+        return WilsonBrain.All.Last();
+    }
+
+    public static int Count(string line) => Log.Split('\n').Count(l => l.Contains(line));
+}
