@@ -19,9 +19,18 @@ internal static class Game
     public static string Log => _log.ToString();
     public static string ConfigFile => Path.Combine(Paths.ConfigPath, WilsonPlugin.Guid + ".cfg");
 
+    /// <summary>Opens the level and loads the plugin, then runs until Wilson's template is built.</summary>
+    public static PlayerAvatar Start(params string[] settings)
+    {
+        PlayerAvatar player = Open(settings);
+        Host.LoadPlugins(Host.PluginPath);
+        RunUntil(() => WilsonEnemy.Clone.Ready, 3f);
+        return player;
+    }
+
     /// <summary>Settings are "Section.Key = value" lines for the .cfg file; the automatic spawn is
     /// off unless a setting turns it on. With null there is no .cfg file at all.</summary>
-    public static PlayerAvatar Start(params string[] settings)
+    public static PlayerAvatar Open(params string[] settings)
     {
         Directory.CreateDirectory(Paths.ConfigPath);
         File.Delete(ConfigFile);
@@ -31,9 +40,7 @@ internal static class Game
         _log = new StringWriter();
         Console.SetOut(_log);
         StandIn.Reset();
-        PlayerAvatar player = SampleLevel.Open();
-        Host.LoadPlugins(Host.PluginPath);
-        return player;
+        return SampleLevel.Open();
     }
 
     /// <summary>Runs frames until the condition holds or the seconds are up; true if it held.</summary>
@@ -50,7 +57,6 @@ internal static class Game
     /// <summary>Spawns a Wilson through the game's enemy spawn, once the template is built.</summary>
     public static WilsonBrain Spawn(Vector3 position)
     {
-        Assert.True(RunUntil(() => WilsonEnemy.Clone.Ready, 3f));
         LevelGenerator.Instance.EnemySpawn(WilsonEnemy.Clone.Setup, position);
         StandIn.Step();
         return WilsonBrain.All.Last();

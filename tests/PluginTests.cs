@@ -12,7 +12,6 @@ public class PluginTests
     public void StartLoadsAudioPatchesAndWritesEverySetting()
     {
         Game.Start(null);
-        StandIn.Step();
 
         Assert.Contains($"[Info   :Wilson Volleyball] Wilson Volleyball loaded from {WilsonPlugin.PluginDir}.", Game.Log);
         Assert.Equal(Path.GetDirectoryName(typeof(WilsonPlugin).Assembly.Location), WilsonPlugin.PluginDir);
@@ -54,7 +53,6 @@ public class PluginTests
 
             File.WriteAllText(ogg, "not a sound");
             Game.Start();
-            StandIn.Step();
             Assert.Matches(@"\[Error  :Wilson Volleyball\] Failed to load im_sorry_wilson\.ogg: .+", Game.Log);
         }
         finally
