@@ -33,7 +33,7 @@ public class DirectorTests
         PlayerAvatar player = Game.Start("Spawning.GuaranteedSpawnPerLevel = true");
         StandIn.Run(5.9f);
         Assert.Empty(Spawned());
-        StandIn.Run(0.2f);
+        Assert.True(Game.RunUntil(() => Spawned().Count == 1, 0.2f));
 
         Assert.Contains("Guaranteed spawn: spawned 1/1 Wilson(s) for this level.", Game.Log);
         Vector3 at = Spawned().Single().transform.position;

@@ -40,6 +40,7 @@ internal static class Game
         _log = new StringWriter();
         Console.SetOut(_log);
         StandIn.Reset();
+        UnityEngine.Random.InitState(1);
         return SampleLevel.Open();
     }
 
@@ -58,7 +59,6 @@ internal static class Game
     public static WilsonBrain Spawn(Vector3 position)
     {
         LevelGenerator.Instance.EnemySpawn(WilsonEnemy.Clone.Setup, position);
-        StandIn.Step();
         return WilsonBrain.All.Last();
     }
 
