@@ -40,6 +40,8 @@ internal static class Game
         _log = new StringWriter();
         Console.SetOut(_log);
         StandIn.Reset();
+        // A failed test may have left a trip unfinished; only its own end clears the flag.
+        typeof(WilsonTripSequence).GetProperty("IsActive", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
         UnityEngine.Random.InitState(1);
         return SampleLevel.Open();
     }
@@ -61,6 +63,17 @@ internal static class Game
         LevelGenerator.Instance.EnemySpawn(WilsonEnemy.Clone.Setup, position);
         return WilsonBrain.All.Last();
     }
+
+    /// <summary>Runs until a trip sequence has begun and ended.</summary>
+    public static void FinishTrip()
+    {
+        RunUntil(() => WilsonTripSequence.IsActive, 1f);
+        Assert.True(RunUntil(() => !WilsonTripSequence.IsActive, 5f));
+    }
+
+    /// <summary>The point of the last log line with the given text, as "(x, y, z)".</summary>
+    public static string PointAfter(string text) =>
+        System.Text.RegularExpressions.Regex.Matches(Log, System.Text.RegularExpressions.Regex.Escape(text) + @".*?(\([-\d., ]+\))").Last().Groups[1].Value;
 
     public static int Count(string line) => Log.Split('\n').Count(l => l.Contains(line));
 }

@@ -243,18 +243,18 @@ namespace UnityEngine
                 if (rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
                 if (rb.useGravity) rb.linearVelocity += gravity * dt;
                 Vector3 from = rb.position, to = from + rb.linearVelocity * dt;
-                float foot = from.y - Lowest(rb);
+                float lift = Lowest(rb);
                 Collider ground = null;
                 Vector3 point = default, normal = default;
                 float fall = Mathf.Max(0f, from.y - to.y) + 0.06f;
-                foreach (RaycastHit hit in RaycastAll(new Vector3(to.x, from.y - foot + 0.05f, to.z), Vector3.down, fall, ~0, QueryTriggerInteraction.Ignore))
+                foreach (RaycastHit hit in RaycastAll(new Vector3(to.x, from.y - lift + 0.05f, to.z), Vector3.down, fall, ~0, QueryTriggerInteraction.Ignore))
                 {
                     if (hit.collider.attachedRigidbody != null || hit.normal.y < 0.5f || rb.linearVelocity.y > 0f) continue;
                     if (ground == null || hit.point.y > point.y) { ground = hit.collider; point = hit.point; normal = hit.normal; }
                 }
                 if (ground != null)
                 {
-                    to.y = point.y + foot;
+                    to.y = point.y + lift;
                     float friction = Mathf.Clamp01(1f - 6f * dt);
                     rb.linearVelocity = new Vector3(rb.linearVelocity.x * friction, 0f, rb.linearVelocity.z * friction);
                 }
