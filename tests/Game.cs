@@ -40,6 +40,8 @@ internal static class Game
         _log = new StringWriter();
         Console.SetOut(_log);
         StandIn.Reset();
+        // Each start loads the plugin anew, as a new game process would, so the last start's patches go.
+        new HarmonyLib.Harmony(WilsonPlugin.Guid).UnpatchAll(WilsonPlugin.Guid);
         // A failed test may have left a trip unfinished; only its own end clears the flag.
         typeof(WilsonTripSequence).GetProperty("IsActive", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
         UnityEngine.Random.InitState(1);

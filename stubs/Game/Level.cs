@@ -52,7 +52,7 @@ public class LevelGenerator : MonoBehaviour
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End }
+    public enum gameState { Load, Main }
 
     public static GameDirector instance;
     public gameState currentState = gameState.Load;

@@ -13,11 +13,11 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14 }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
-    public enum AudioReverbPreset { Off, Generic, Room = 3, Hallway = 13, User = 27 }
+    public enum AudioReverbPreset { Off = 0, Hallway = 13, User = 27 }
 
     public class AudioClip : Object
     {

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force = 0, Impulse = 1 }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
@@ -181,9 +181,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            if (mode == ForceMode.Force || mode == ForceMode.Impulse) force /= mass;
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) force *= StandIn.FixedTime;
-            linearVelocity += force;
+            linearVelocity += force / mass * (mode == ForceMode.Force ? StandIn.FixedTime : 1f);
         }
 
         /// <summary>Pushes away from the explosion, falling off linearly to nothing at the radius;

@@ -93,7 +93,7 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
