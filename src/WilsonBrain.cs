@@ -186,7 +186,7 @@ namespace WilsonMod
             _lastWorldPos = current;
             var flat = new Vector3(delta.x, 0f, delta.z);
             float speed = flat.magnitude;
-            float radius = Mathf.Max(0.1f, WilsonPlugin.BallDiameter.Value * 0.5f);
+            float radius = Mathf.Clamp(WilsonPlugin.BallDiameter.Value, 0.25f, 1.5f) * 0.5f; // the ball as WilsonEnemy built it
 
             // Angle is distance over radius, in degrees: a 1 m ball (radius 0.5) moving 0.05 m in
             // a frame turns 0.1 rad, about 5.7°. The axis is horizontal and perpendicular to the

@@ -156,6 +156,15 @@ public class BrainTests
         StandIn.Step();
         Assert.False(duckMesh.enabled);
 
+        AssertRollsAsABallOf(0.275f, wilson);
+
+        // A size past its limit is built at the limit, and rolls as the ball that was built.
+        Game.Start("Wilson.BallDiameter = 5").isDisabled = true;
+        AssertRollsAsABallOf(0.75f, Game.Spawn(new Vector3(16f, 0f, -16f)));
+    }
+
+    private static void AssertRollsAsABallOf(float radius, WilsonBrain wilson)
+    {
         Transform pivot = Pivot(wilson);
         Assert.True(Game.RunUntil(() => wilson.enemy.NavMeshAgent.HasPath(), 1f));
         StandIn.Step();
@@ -165,7 +174,7 @@ public class BrainTests
         Vector3 motion = pivot.position - from;
         Quaternion turn = pivot.rotation * Quaternion.Inverse(before);
         float angle = 2f * System.MathF.Acos(System.Math.Clamp(System.MathF.Abs(turn.w), 0f, 1f)) * Mathf.Rad2Deg;
-        Assert.Equal(motion.magnitude / 0.275f * Mathf.Rad2Deg, angle, 2);
+        Assert.Equal(motion.magnitude / radius * Mathf.Rad2Deg, angle, 2);
         Vector3 axis = new Vector3(turn.x, turn.y, turn.z).normalized * System.MathF.Sign(turn.w);
         Assert.Equal(Vector3.Cross(Vector3.up, motion).normalized, axis);
     }
