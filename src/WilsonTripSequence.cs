@@ -1,11 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Collections;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Photon.Pun;
-using HarmonyLib;
 using UnityEngine;
 
 namespace WilsonMod
