@@ -35,8 +35,8 @@ internal static class WilsonMesh
             float latAngle = v * Mathf.PI;
             // At v = 0 the ring radius is 0 and the height is 1 (top pole); at v = 1 it is the
             // bottom pole.
-            float rCos = Mathf.Sin(latAngle);
-            float rSin = Mathf.Cos(latAngle);
+            float ringRadius = Mathf.Sin(latAngle);
+            float ringHeight = Mathf.Cos(latAngle);
 
             for (int lon = 0; lon <= lonSegments; lon++)
             {
@@ -44,9 +44,9 @@ internal static class WilsonMesh
                 // Longitude runs from -π to π, so u = 0.5 faces +Z.
                 float lonAngle = (u - 0.5f) * 2f * Mathf.PI;
 
-                float cx = -rCos * Mathf.Sin(lonAngle);
-                float cy = rSin;
-                float cz = rCos * Mathf.Cos(lonAngle);
+                float cx = -ringRadius * Mathf.Sin(lonAngle);
+                float cy = ringHeight;
+                float cz = ringRadius * Mathf.Cos(lonAngle);
 
                 // Full radius on the panels, indented by 1.5% on the seams.
                 float rawPanel = PanelHeight(cx, cy, cz);
@@ -157,7 +157,6 @@ internal static class WilsonMesh
         Texture2D albedo = LoadTexture("wilson_albedo.png", linear: false);
         Texture2D normal = LoadTexture("wilson_normal.png", linear: true);
 
-        // First supported shader from the list.
         Shader shader = null;
         string shaderUsed = "none";
         // The first supported shader in this order wins; shaderUsed stays "none" if none matches.
