@@ -261,7 +261,7 @@ namespace WilsonMod
             }
         }
 
-        private WilsonBrain.State _state = WilsonBrain.State.Roam;
+        private State _state = State.Roam;
         private float _lastSeenTime = -999f;
         private Quaternion _rollRotation = Quaternion.identity;
         private float _repath;

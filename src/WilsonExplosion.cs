@@ -126,7 +126,7 @@ internal static class WilsonExplosion
         var emission = ps.emission;
         emission.enabled = true;
         // A single burst of 65 particles at time 0 and nothing after, since looping is off.
-        emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)65) });
+        emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 65) });
         var shape = ps.shape;
         shape.shapeType = ParticleSystemShapeType.Sphere;
         shape.radius = 0.25f * size;

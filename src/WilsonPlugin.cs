@@ -105,7 +105,7 @@ public class WilsonPlugin : BaseUnityPlugin
             yield break;
         }
 
-        string uri = new System.Uri(fullPath).AbsoluteUri;
+        string uri = new Uri(fullPath).AbsoluteUri;
         using (UnityWebRequest req = UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.OGGVORBIS))
         {
             yield return req.SendWebRequest();

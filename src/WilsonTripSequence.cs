@@ -66,7 +66,7 @@ namespace WilsonMod
                 Vector3 playerPos = BodyPos(tumble, me);
                 Vector3 horiz = playerPos - _wilsonPos;
                 horiz.y = 0f;
-                // A player standing within 0.1 units of the companion horizontally has no usable
+                // A player standing within 0.1 units of Wilson horizontally has no usable
                 // away-direction. The flattened camera forward is used instead.
                 if (horiz.sqrMagnitude < 0.01f)
                 {
@@ -230,7 +230,7 @@ namespace WilsonMod
             foreach (var h in sphere)
             {
                 if (h.collider == null) continue;
-                // The player's own colliders and the companion are never treated as floor.
+                // The player's own colliders and Wilson are never treated as floor.
                 if (h.collider.GetComponentInParent<PlayerAvatar>() != null) continue;
                 if (h.collider.GetComponentInParent<PlayerTumble>() != null) continue;
                 if (h.collider.GetComponentInParent<WilsonBrain>() != null) continue;
